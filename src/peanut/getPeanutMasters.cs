@@ -27,8 +27,8 @@ namespace peanut {
 
         public static void getMasters() {
 
-            if (!string.IsNullOrEmpty(gett("https://www.reflector-host.example/masters.json"))) {
-                dynamic rooms = JsonConvert.DeserializeObject(gett("https://www.reflector-host.example/masters.json"));
+            if (!string.IsNullOrEmpty(gett(Properties.Settings.Default.mastersUrl))) {
+                dynamic rooms = JsonConvert.DeserializeObject(gett(Properties.Settings.Default.mastersUrl));
 
                 try {
                     if (rooms.Count > 0) {

@@ -168,5 +168,17 @@ namespace peanut.Properties {
                 this["savedVOXHangTime"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://www.reflector-host.example/masters.json")]
+        public string mastersUrl {
+            get {
+                return ((string)(this["mastersUrl"]));
+            }
+            set {
+                this["mastersUrl"] = value;
+            }
+        }
     }
 }
