@@ -19,12 +19,6 @@ namespace peanut
         public static void loadSettings()
         {
             var settings = Properties.Settings.Default;
-            if (settings.UpgradeRequired)
-            {
-                settings.Upgrade();
-                settings.UpgradeRequired = false;
-                settings.Save();
-            }
             information.call = settings.call;
             information.ipaddress = settings.ipaddress;
             information.port = settings.port;
@@ -49,6 +43,9 @@ namespace peanut
             settings.lastSelectedReflector = information.m_rooms;
             if (!string.IsNullOrEmpty(country))
                 settings.lastSelectedCountry = country;
+            // Mono writes settings that were not changed as empty values, so all are set.
+            foreach (System.Configuration.SettingsPropertyValue value in settings.PropertyValues)
+                value.PropertyValue = value.PropertyValue;
             settings.Save();
         }
 
