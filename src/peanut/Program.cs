@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Windows.Forms;
 
 namespace peanut
@@ -19,6 +20,12 @@ namespace peanut
         public static void loadSettings()
         {
             var settings = Properties.Settings.Default;
+            // Mono leaves out the user settings of the program's .config; a setting still at its
+            // built-in default takes the value given there.
+            if (ConfigurationManager.GetSection("userSettings/peanut.Properties.Settings") is ClientSettingsSection section)
+                foreach (SettingElement element in section.Settings)
+                    if (Convert.ToString(settings[element.Name]) == (string)settings.Properties[element.Name].DefaultValue)
+                        settings[element.Name] = Convert.ChangeType(element.Value.ValueXml.InnerText, settings.Properties[element.Name].PropertyType);
             information.call = settings.call;
             information.ipaddress = settings.ipaddress;
             information.port = settings.port;
@@ -44,7 +51,7 @@ namespace peanut
             if (!string.IsNullOrEmpty(country))
                 settings.lastSelectedCountry = country;
             // Mono writes settings that were not changed as empty values, so all are set.
-            foreach (System.Configuration.SettingsPropertyValue value in settings.PropertyValues)
+            foreach (SettingsPropertyValue value in settings.PropertyValues)
                 value.PropertyValue = value.PropertyValue;
             settings.Save();
         }
