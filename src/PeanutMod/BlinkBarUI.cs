@@ -109,7 +109,7 @@ internal class BlinkBarUI : SemiUI
 		}
 		// Read after the move, so showing returns the bar to the new spot.
 		mine.showPosition = t.localPosition;
-		mine.hidePosition = delta;
+		mine.hidePosition = mine.showPosition + delta;
 
 		mine.fillImage.color = new Color(1f, 1f, 1f, 0.8f);
 		mine.fillImage.rectTransform.localScale = Vector3.one;
