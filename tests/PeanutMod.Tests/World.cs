@@ -53,3 +53,29 @@ static class World
 		(o as Type ?? o.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
 			.SetValue(o is Type ? null : o, value);
 }
+
+// Another enemy's behaviour that names its target and its state the way the game's enemies do.
+class Hunter : MonoBehaviour
+{
+	public enum State { Idle, Chase, ChaseLost, Attack }
+	public PlayerAvatar targetPlayer;
+	public State currentState;
+
+	// A spawned enemy 2 m from its target, in the given state.
+	public static Hunter After(Level level, PlayerAvatar prey, State state)
+	{
+		var root = new GameObject("Hunter");
+		var parent = root.AddComponent<EnemyParent>();
+		var body = new GameObject("Enemy");
+		body.transform.SetParent(root.transform, false);
+		body.transform.position = prey.transform.position + new Vector3(0, 0, 2);
+		parent.Enemy = body.AddComponent<Enemy>();
+		parent.Enemy.EnemyParent = parent;
+		parent.Spawned = true;
+		var hunter = body.AddComponent<Hunter>();
+		hunter.targetPlayer = prey;
+		hunter.currentState = state;
+		level.Director.enemiesSpawned.Add(parent);
+		return hunter;
+	}
+}
