@@ -20,7 +20,6 @@ public class Level
 	public readonly List<RoomVolume> Rooms = new List<RoomVolume>();
 	public readonly List<LevelPoint> Points = new List<LevelPoint>();
 	public Light Lamp;
-	public BoxCollider Wall;
 
 	// Finds the class marked BepInPlugin in the plug-in's file and starts it on a kept object.
 	public static MonoBehaviour LoadPlugin(string path)
@@ -45,7 +44,7 @@ public class Level
 		Box("Floor", new Vector3(length / 2, -0.5f, 5), new Vector3(length, 1, RoomSize));
 		if (rooms >= 3)
 		{
-			level.Wall = Box("Wall", new Vector3(25, 1.5f, 3.5f), new Vector3(0.4f, 3, 7));
+			Box("Wall", new Vector3(25, 1.5f, 3.5f), new Vector3(0.4f, 3, 7));
 			NavMesh.AddFloor(0, 0, 24.5f, 10, 0);
 			NavMesh.AddFloor(24.5f, 7.5f, 25.5f, 10, 0);
 			NavMesh.AddFloor(25.5f, 0, length, 10, 0);

@@ -12,10 +12,9 @@ namespace UnityEngine
 
 	public class AudioClip : Object
 	{
-		public int frequency { get; private set; }
-		public int channels { get; private set; }
-		public float[] samples { get; private set; }
-		public float length => samples.Length / (float)(channels * frequency);
+		int frequency, channels;
+		float[] samples;
+		internal float length => samples.Length / (float)(channels * frequency);
 
 		// A clip from a 16-bit PCM WAV file.
 		internal static AudioClip FromWav(string path)

@@ -36,8 +36,6 @@ namespace BepInEx.Configuration
 {
 	public class ConfigEntry<T>
 	{
-		public string Section { get; internal set; }
-		public string Key { get; internal set; }
 		public string Description { get; internal set; }
 		public T DefaultValue { get; internal set; }
 		public T Value { get; set; }
@@ -51,7 +49,7 @@ namespace BepInEx.Configuration
 		public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
 		{
 			if (entries.TryGetValue(section + "." + key, out var found)) return (ConfigEntry<T>)found;
-			var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
+			var entry = new ConfigEntry<T> { Description = description, DefaultValue = defaultValue, Value = defaultValue };
 			entries[section + "." + key] = entry;
 			return entry;
 		}

@@ -352,7 +352,6 @@ namespace UnityEngine
 	public static class Random
 	{
 		static System.Random source = new System.Random(1);
-		public static void InitState(int seed) => source = new System.Random(seed);
 		public static float value => (float)source.NextDouble();
 		public static float Range(float min, float max) => min + (max - min) * value;
 		public static int Range(int min, int max) => max <= min ? min : source.Next(min, max);

@@ -9,7 +9,6 @@ namespace UnityEngine.AI
 	public struct NavMeshHit
 	{
 		public Vector3 position, normal;
-		public float distance;
 		public bool hit;
 	}
 
@@ -47,7 +46,7 @@ namespace UnityEngine.AI
 				if (d <= maxDistance && d < best)
 				{
 					best = d;
-					hit = new NavMeshHit { position = c, normal = Vector3.up, distance = d, hit = true };
+					hit = new NavMeshHit { position = c, normal = Vector3.up, hit = true };
 				}
 			}
 			return hit.hit;
@@ -71,13 +70,13 @@ namespace UnityEngine.AI
 				if (!OnMesh(p))
 				{
 					var normal = Mathf.Abs(dir.x) > Mathf.Abs(dir.z) ? new Vector3(-Mathf.Sign(dir.x), 0, 0) : new Vector3(0, 0, -Mathf.Sign(dir.z));
-					hit = new NavMeshHit { position = last, normal = normal, distance = along - Step, hit = true };
+					hit = new NavMeshHit { position = last, normal = normal, hit = true };
 					return true;
 				}
 				last = p;
 				if (along >= length) break;
 			}
-			hit = new NavMeshHit { position = targetPosition, distance = length };
+			hit = new NavMeshHit { position = targetPosition };
 			return false;
 		}
 
