@@ -19,7 +19,10 @@ namespace peanut {
             } catch (TimeoutException toe) {
                 MessageBox.Show(toe.Message, "Error ", MessageBoxButtons.OK);
                 return null;
-            } catch (WebException) {
+            } catch (WebException we) {
+                // A timed-out request comes as a WebException.
+                if (we.Status == WebExceptionStatus.Timeout)
+                    MessageBox.Show(we.Message, "Error ", MessageBoxButtons.OK);
                 return null;
             }
 

@@ -178,8 +178,8 @@ namespace peanut
             {
                 ChangeStatusTexthost("Disconnect please ");
                 m_status = STATUS.CONNECTING;
-                // A successful reconnect resets the contact time, so retries are at least 15 s
-                // apart.
+                // Each reconnect, failed or not, resets the contact time, so retries are at least
+                // 15 s apart.
                 start();
             }
         }
@@ -193,6 +193,8 @@ namespace peanut
         {
             try
             {
+                // A reconnect first closes the socket it replaces.
+                udpClient?.Close();
                 udpClient = new UdpClient();
             }
             catch (System.Net.Sockets.SocketException e)
@@ -219,7 +221,14 @@ namespace peanut
             }
             catch (System.Net.Sockets.SocketException e)
             {
+                // The watchdog still runs, so a failed connect is tried again. The unconnected
+                // socket goes, since stopServer cannot shut it down.
+                startTimer();
+                udpClient.Close();
+                udpClient = null;
                 ChangeStatusTexthost("host: " + e.Message.ToString());
+                m_status = STATUS.DISCONNECTED;
+                return false;
             }
             catch (Exception e)
             {
@@ -267,7 +276,7 @@ namespace peanut
                 UdpClient c = (UdpClient)ar.AsyncState;
 
                 IPEndPoint receivedIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                Byte[] receiveBytes = udpClient.EndReceive(ar, ref receivedIpEndPoint);
+                Byte[] receiveBytes = c.EndReceive(ar, ref receivedIpEndPoint);
              
                 int bcount = receiveBytes.Length;
                 string message = Encoding.ASCII.GetString(receiveBytes);
@@ -390,7 +399,7 @@ namespace peanut
                 }
                 // Any exception skips this line, and then nothing more is received until start()
                 // runs again.
-                udpClient.BeginReceive(new AsyncCallback(receiveData2), ar.AsyncState);  // Restart listening for udp data package
+                c.BeginReceive(new AsyncCallback(receiveData2), ar.AsyncState);  // Restart listening for udp data package
             }
             catch (ObjectDisposedException)
             {
@@ -399,6 +408,10 @@ namespace peanut
             catch (NullReferenceException)
             {
                 // do nothing, this happens always when closing the UDP socket
+            }
+            catch (System.Net.Sockets.SocketException e) when (e.SocketErrorCode == SocketError.Interrupted)
+            {
+                // do nothing, under Mono this happens when closing the UDP socket
             }
             catch (System.Net.Sockets.SocketException e)
             {

@@ -164,7 +164,7 @@ namespace peanut.Tests
                 Reflector.Assert(() => udpConnection.StatusTextcall == "  PD2XYZ", "caller not shown");
                 peer.Send(frame("PD3OTH", 50, 1, 1));
                 peer.Send(frame("PD4SHO", 51, 1, 1).Take(349).ToArray());
-                Thread.Sleep(300);
+                Thread.Sleep(500);   // the RX state runs out before TX is set
                 Assert.Equal("  PD2XYZ", udpConnection.StatusTextcall);
 
                 TimerRXTX.TX();
