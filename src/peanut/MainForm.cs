@@ -135,7 +135,7 @@ namespace peanut
         {
             fillingMasters = true;
             cmbMaster.Items.Clear();
-            foreach (var master in information.masterist)
+            foreach (var master in information.masterList)
                 cmbMaster.Items.Add(master.Item3);
             cmbMaster.SelectedIndex = getPeanutMasters.searchName(information.ipaddress);
             fillingMasters = false;
@@ -147,7 +147,7 @@ namespace peanut
             if (fillingMasters || index < 0)
                 return;
             information.ipaddress = getPeanutMasters.searchNr(index);
-            if (int.TryParse(information.masterist[index].Item2, out int port))
+            if (int.TryParse(information.masterList[index].Item2, out int port))
                 information.port = port;
             udpConnection.stopServer();
             udpConnection.startServer(information.ipaddress, information.port);

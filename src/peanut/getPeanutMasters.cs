@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 namespace peanut {
     class getPeanutMasters {
         //Haalt de gehele api op en retourneerd rooms.
-        private static string gett(string url) {
+        private static string get(string url) {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Timeout = 5000;
             try {
@@ -30,8 +30,8 @@ namespace peanut {
 
         public static void getMasters() {
 
-            if (!string.IsNullOrEmpty(gett(Properties.Settings.Default.mastersUrl))) {
-                dynamic rooms = JsonConvert.DeserializeObject(gett(Properties.Settings.Default.mastersUrl));
+            if (!string.IsNullOrEmpty(get(Properties.Settings.Default.mastersUrl))) {
+                dynamic rooms = JsonConvert.DeserializeObject(get(Properties.Settings.Default.mastersUrl));
 
                 try {
                     if (rooms.Count > 0) {
@@ -43,11 +43,11 @@ namespace peanut {
                             string name = rooms[i].name;
 
 
-                            information.masterist.Add(Tuple.Create(nr, ip, name));
+                            information.masterList.Add(Tuple.Create(nr, ip, name));
 
                             //alleen de eigenaar mag toegang tot zijn eigen Node
                             if (name.Equals("LORBELIA") && !information.call.Equals("LORBELIA")) {
-                                information.masterist.Remove(Tuple.Create(nr, ip, name));
+                                information.masterList.Remove(Tuple.Create(nr, ip, name));
                             }
                         }
                     }
@@ -62,7 +62,7 @@ namespace peanut {
         public static int searchName(string name) {
             int index = 0;
 
-            foreach (var item in information.masterist) {
+            foreach (var item in information.masterList) {
                 if (item.Item1.Equals(name)) {
                     return index;
                 }
@@ -72,8 +72,8 @@ namespace peanut {
         }
 
         public static string searchNr(int nr) {
-            foreach (var item in information.masterist) {
-                return information.masterist[nr].Item1;
+            foreach (var item in information.masterList) {
+                return information.masterList[nr].Item1;
             }
             return "peanut.reflector-host.example";
         }

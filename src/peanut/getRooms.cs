@@ -22,8 +22,8 @@ namespace peanut {
 
         public static event EventHandler StatusCountriesChanged;
 
-        private static void ChangeRoomsStatus(List<string> david) {
-            StatusRooms = david;
+        private static void ChangeRoomsStatus(List<string> rooms) {
+            StatusRooms = rooms;
             EventHandler handler = StatusRoomsChanged;
             if (handler != null) {
                 handler(null, EventArgs.Empty);
@@ -41,7 +41,7 @@ namespace peanut {
 
 
 
-        public static async void loadRooms2222() {
+        public static async void loadRoomNames() {
             try {
                 using (HttpClient client = new HttpClient()) {
                     //Get api

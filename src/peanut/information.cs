@@ -35,7 +35,7 @@ namespace peanut {
         public static bool pttOn = false;
         public static long killswitch = 180;
         public static bool extendTXTime = false;
-        public static List<Tuple<string, string, string>> masterist = new List<Tuple<string, string, string>>();
+        public static List<Tuple<string, string, string>> masterList = new List<Tuple<string, string, string>>();
         public static bool beep = false;
         public static bool appinforeground = false;
         public static bool spaceBarPTT = false;

@@ -87,7 +87,7 @@ namespace peanut
             // The call is right-aligned to 8 characters but never cut: "PA1ABC" gives "LOGIN
             // PA1ABC".
             string package = "LOGIN" + call.PadLeft(8);
-            write2(Encoding.ASCII.GetBytes(package));
+            write(Encoding.ASCII.GetBytes(package));
         }
 
         public static void info()
@@ -95,23 +95,23 @@ namespace peanut
             // 37 bytes when all fields fit. Remove(1,2) drops the 2nd and 3rd version characters,
             // so "1.2.3" becomes "1.3"; a version under 3 characters throws.
             string package = "INFO" + call.PadLeft(8) + information.deviceName.PadLeft(20) + appVersion.Remove(1,2).PadLeft(5) ;
-            write2(Encoding.ASCII.GetBytes(package));
+            write(Encoding.ASCII.GetBytes(package));
         }
 
         public static void sendMessage()
         {
-            byte[] pcm = new byte[32];
+            byte[] packet = new byte[32];
             string package = "PMSG" + Convert.ToString(information.m_rooms).PadLeft(8) + information.message.PadRight(20).Substring(0, 20);
 
             // 32 bytes as the PMSG receiver reads them: 0-3 "PMSG", 4-11 room, 12-31 message.
-            pcm[0] = 80;
-            pcm[1] = 77;
-            pcm[2] = 83;
-            pcm[3] = 71;
+            packet[0] = 80;
+            packet[1] = 77;
+            packet[2] = 83;
+            packet[3] = 71;
 
             for (int q = 0; q < 8; q++)
             {
-                pcm[4 + q] = (byte)(Convert.ToString(information.m_rooms).PadLeft(8)[q]);
+                packet[4 + q] = (byte)(Convert.ToString(information.m_rooms).PadLeft(8)[q]);
             }
 
             // Always 20 characters at one ASCII byte each, so the 20-byte copy cannot run short;
@@ -120,21 +120,21 @@ namespace peanut
             Byte[] excess = new byte[20]; ;
 
             Buffer.BlockCopy(byteMessage, 0, excess, 0, 20);
-            Buffer.BlockCopy(excess, 0, pcm, 12, 20);
-            write2(pcm, 32);
+            Buffer.BlockCopy(excess, 0, packet, 12, 20);
+            write(packet, 32);
         }
 
         public static void sendGPS () {
             // The receiver takes exactly 43 bytes, lat at 20-30 and lon at 31-42, so lat needs 11
-            // and lon 12 characters. Longer output is cut; shorter makes Send throw and write2
+            // and lon 12 characters. Longer output is cut; shorter makes Send throw and write
             // return false.
             string package = "PGPS" + Convert.ToString(information.m_rooms).PadLeft(8) + information.call.PadLeft(8) + information.lat + information.lon;
-            write2(new UTF8Encoding(true).GetBytes(package), 43);
+            write(new UTF8Encoding(true).GetBytes(package), 43);
         }
 
         public static void pongRoom()
         {
-            write2(Encoding.ASCII.GetBytes("PONG" + call.PadLeft(8) + Convert.ToString(information.m_rooms).PadLeft(8)));
+            write(Encoding.ASCII.GetBytes("PONG" + call.PadLeft(8) + Convert.ToString(information.m_rooms).PadLeft(8)));
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace peanut
                 ChangeStatusTexthost("Connecting...");
                 udpClient.Connect(HOSTNAME, DSTPORT);
 
-                udpClient.BeginReceive(new AsyncCallback(receiveData2), udpClient);  // Set the callback
+                udpClient.BeginReceive(new AsyncCallback(receiveData), udpClient);  // Set the callback
 
                 /// start the timer to ping server and connect to last room
                 startTimer();
@@ -251,8 +251,8 @@ namespace peanut
             // Stopped first so the watchdog cannot reopen the link during shutdown.
             stopTimer();
 
-            // Must precede clearing udpClient; afterwards write2 sends nothing.
-            write2(Encoding.ASCII.GetBytes("LOGOUT"));
+            // Must precede clearing udpClient; afterwards write sends nothing.
+            write(Encoding.ASCII.GetBytes("LOGOUT"));
 
 
             m_status = STATUS.STOPPED;
@@ -269,7 +269,7 @@ namespace peanut
         /// <summary>
         /// receives the udp packages with voice
         /// </summary>
-        private static void receiveData2(IAsyncResult ar)
+        private static void receiveData(IAsyncResult ar)
         {
             try
             {
@@ -348,7 +348,7 @@ namespace peanut
                         // Only PING refreshes the watchdog time; ACK and voice frames do not.
                         ChangeStatusTexthost("Connected to host ");
                         pongServer();
-                        write2(Encoding.ASCII.GetBytes("PONG" + call.PadLeft(8) + Convert.ToString(m_rooms).PadLeft(8)));
+                        write(Encoding.ASCII.GetBytes("PONG" + call.PadLeft(8) + Convert.ToString(m_rooms).PadLeft(8)));
                   
                     }
 
@@ -399,7 +399,7 @@ namespace peanut
                 }
                 // Any exception skips this line, and then nothing more is received until start()
                 // runs again.
-                c.BeginReceive(new AsyncCallback(receiveData2), ar.AsyncState);  // Restart listening for udp data package
+                c.BeginReceive(new AsyncCallback(receiveData), ar.AsyncState);  // Restart listening for udp data package
             }
             catch (ObjectDisposedException)
             {
@@ -454,7 +454,7 @@ namespace peanut
             // sometimes the squelch stays open, idk
             // whith less complex code not use sessionids but wait for a end frame 
             voice[29] = (byte)sessionID;
-            write2(voice);
+            write(voice);
             sessionID++;
 
             TXsequenceCounter = 0;
@@ -509,7 +509,7 @@ namespace peanut
             Buffer.BlockCopy(stream, 0, voice, 0, stream.Length);
             Buffer.BlockCopy(pcm, 0, voice, 30, 320);
      
-            write2(voice);
+            write(voice);
 
             TXsequenceCounter++;
         }
@@ -518,7 +518,7 @@ namespace peanut
         /// it will send out the data
         /// </summary>
         /// <param name="data"></param>
-        public static bool write2(byte[] data)
+        public static bool write(byte[] data)
         {
             try
             {
@@ -540,7 +540,7 @@ namespace peanut
             return true;
         }
 
-        public static bool write2(byte[] data, int len)
+        public static bool write(byte[] data, int len)
         {
             try
             {

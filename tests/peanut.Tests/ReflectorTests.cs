@@ -82,7 +82,7 @@ namespace peanut.Tests
             Assert.Equal("Nederlandstalige room", getRooms.getRoomDescription("DUTCH"));
 
             loaded.Reset();
-            getRooms.loadRooms2222();
+            getRooms.loadRoomNames();
             Assert.True(loaded.Wait(5000));
             getRooms.StatusRoomsChanged -= done;
             Assert.Equal(6, getRooms.StatusRooms.Count);
@@ -113,13 +113,13 @@ namespace peanut.Tests
         public void MastersAreListedAndChoosingOneConnectsToIt()
         {
             Properties.Settings.Default.mastersUrl = "http://127.0.0.1/masters.json";
-            information.masterist.Clear();
+            information.masterList.Clear();
             getPeanutMasters.getMasters();
-            Assert.Equal(new[] { "LOCAL", "TESTMASTER", "SECOND" }, information.masterist.Select(m => m.Item3));
+            Assert.Equal(new[] { "LOCAL", "TESTMASTER", "SECOND" }, information.masterList.Select(m => m.Item3));
             Assert.Equal(0, getPeanutMasters.searchName("127.0.0.1"));
 
             information.ipaddress = getPeanutMasters.searchNr(1);
-            information.port = int.Parse(information.masterist[1].Item2);
+            information.port = int.Parse(information.masterList[1].Item2);
             connect();
         }
 
