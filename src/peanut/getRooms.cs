@@ -49,7 +49,7 @@ namespace peanut {
                     //read string
                     var rooms = await response.Content.ReadAsStringAsync();
 
-                    if (rooms.ToString().Length == 0) {
+                    if (rooms.Length == 0) {
                         MessageBox.Show("Error: Something wrong with reflector");
                         throw new Exception("Parse error");
                     }
@@ -86,7 +86,7 @@ namespace peanut {
                     //read string
                     var rooms = await response.Content.ReadAsStringAsync();
 
-                    if (rooms.ToString().Length == 0) {
+                    if (rooms.Length == 0) {
                         MessageBox.Show("Error: Something wrong with reflector");
                         throw new Exception("Parse error");
                     }

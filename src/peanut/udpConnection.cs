@@ -101,7 +101,6 @@ namespace peanut
         public static void sendMessage()
         {
             byte[] packet = new byte[32];
-            string package = "PMSG" + Convert.ToString(information.m_rooms).PadLeft(8) + information.message.PadRight(20).Substring(0, 20);
 
             // 32 bytes as the PMSG receiver reads them: 0-3 "PMSG", 4-11 room, 12-31 message.
             packet[0] = 80;
@@ -111,16 +110,14 @@ namespace peanut
 
             for (int q = 0; q < 8; q++)
             {
-                packet[4 + q] = (byte)(Convert.ToString(information.m_rooms).PadLeft(8)[q]);
+                packet[4 + q] = (byte)(information.m_rooms.PadLeft(8)[q]);
             }
 
             // Always 20 characters at one ASCII byte each, so the 20-byte copy cannot run short;
             // non-ASCII characters become '?'.
-            Byte[] byteMessage = Encoding.ASCII.GetBytes(information.message.PadRight(20).Substring(0, 20)); ;
-            Byte[] excess = new byte[20]; ;
+            Byte[] byteMessage = Encoding.ASCII.GetBytes(information.message.PadRight(20).Substring(0, 20));
 
-            Buffer.BlockCopy(byteMessage, 0, excess, 0, 20);
-            Buffer.BlockCopy(excess, 0, packet, 12, 20);
+            Buffer.BlockCopy(byteMessage, 0, packet, 12, 20);
             write(packet, 32);
         }
 
@@ -128,13 +125,13 @@ namespace peanut
             // The receiver takes exactly 43 bytes, lat at 20-30 and lon at 31-42, so lat needs 11
             // and lon 12 characters. Longer output is cut; shorter makes Send throw and write
             // return false.
-            string package = "PGPS" + Convert.ToString(information.m_rooms).PadLeft(8) + information.call.PadLeft(8) + information.lat + information.lon;
+            string package = "PGPS" + information.m_rooms.PadLeft(8) + information.call.PadLeft(8) + information.lat + information.lon;
             write(new UTF8Encoding(true).GetBytes(package), 43);
         }
 
         public static void pongRoom()
         {
-            write(Encoding.ASCII.GetBytes("PONG" + call.PadLeft(8) + Convert.ToString(information.m_rooms).PadLeft(8)));
+            write(Encoding.ASCII.GetBytes("PONG" + call.PadLeft(8) + information.m_rooms.PadLeft(8)));
         }
 
         /// <summary>
@@ -199,7 +196,7 @@ namespace peanut
             }
             catch (System.Net.Sockets.SocketException e)
             {
-                ChangeStatusTexthost("host: " + e.Message.ToString());
+                ChangeStatusTexthost("host: " + e.Message);
                 return false;
             }
 
@@ -226,13 +223,13 @@ namespace peanut
                 startTimer();
                 udpClient.Close();
                 udpClient = null;
-                ChangeStatusTexthost("host: " + e.Message.ToString());
+                ChangeStatusTexthost("host: " + e.Message);
                 m_status = STATUS.DISCONNECTED;
                 return false;
             }
             catch (Exception e)
             {
-                ChangeStatusTexthost("host: " + e.Message.ToString());
+                ChangeStatusTexthost("host: " + e.Message);
                 m_status = STATUS.DISCONNECTED;
                 return false;
             }
@@ -285,9 +282,6 @@ namespace peanut
                 if (bcount > 2)
                 {
                     // nothing in buffer so do not play silence
-
-                    byte[] all = new byte[bcount];
-                    Buffer.BlockCopy(receiveBytes, 0, all, 0, bcount);
 
 
                     // incoming voice
@@ -348,7 +342,7 @@ namespace peanut
                         // Only PING refreshes the watchdog time; ACK and voice frames do not.
                         ChangeStatusTexthost("Connected to host ");
                         pongServer();
-                        write(Encoding.ASCII.GetBytes("PONG" + call.PadLeft(8) + Convert.ToString(m_rooms).PadLeft(8)));
+                        write(Encoding.ASCII.GetBytes("PONG" + call.PadLeft(8) + m_rooms.PadLeft(8)));
                   
                     }
 
@@ -385,8 +379,8 @@ namespace peanut
                         // Offsets mirror sendGPS; room and call are not read.
                         byte[] userLat = new byte[11];
                         byte[] userLon = new byte[12];
-                        Buffer.BlockCopy(all, 20, userLat, 0, 11);
-                        Buffer.BlockCopy(all, 31, userLon, 0, 12);
+                        Buffer.BlockCopy(receiveBytes, 20, userLat, 0, 11);
+                        Buffer.BlockCopy(receiveBytes, 31, userLon, 0, 12);
 
                         string lat = Encoding.UTF8.GetString(userLat);
                         string lon = Encoding.UTF8.GetString(userLon);
@@ -415,12 +409,12 @@ namespace peanut
             }
             catch (System.Net.Sockets.SocketException e)
             {
-                ChangeStatusTexthost("host: " + e.Message.ToString());
+                ChangeStatusTexthost("host: " + e.Message);
             }
             catch (Exception e)
             {
                 m_status = STATUS.DISCONNECTED;
-                ChangeStatusTexthost("host: " + e.Message.ToString());
+                ChangeStatusTexthost("host: " + e.Message);
             }
         }
 
@@ -432,7 +426,7 @@ namespace peanut
         {
             byte[] voice = new byte[350];
             // call must stay within 8 characters so the text ends at byte 19.
-            string frame = "DPCM" + call.PadLeft(8) + Convert.ToString(information.m_rooms).PadLeft(8).Substring(0,8);
+            string frame = "DPCM" + call.PadLeft(8) + information.m_rooms.PadLeft(8).Substring(0,8);
             byte[] stream = Encoding.ASCII.GetBytes(frame);
             Buffer.BlockCopy(stream, 0, voice, 0, stream.Length);
 
@@ -481,7 +475,7 @@ namespace peanut
             }
             byte[] voice = new byte[350];
 
-            string frame = "DPCM" + call.PadLeft(8) + information.m_rooms.ToString().PadLeft(8).Substring(0, 8);   // 8 byte room 8 byte call  
+            string frame = "DPCM" + call.PadLeft(8) + information.m_rooms.PadLeft(8).Substring(0, 8);   // 8 byte room 8 byte call  
             byte[] stream = Encoding.ASCII.GetBytes(frame);
 
 
