@@ -102,10 +102,10 @@ internal class BlinkBarUI : SemiUI
 		{
 			var at = (mine.fillImage.rectTransform.parent ? mine.fillImage.rectTransform.parent : mine.fillImage.rectTransform);
 			// For example, a canvas 1080 high puts the bar about 140 units below its centre.
-			var onGame = parent.TransformPoint(new Vector3(parent.rect.center.x, parent.rect.center.y - parent.rect.height * 0.13f, 0f));
-			var delta2 = onGame - at.position;
+			var onGame = parent.TransformPoint(new Vector3(parent.rect.center.x, parent.rect.center.y - parent.rect.height * PeanutAI.BarBelowCentre, 0f));
+			var shift = onGame - at.position;
 			// Only x and y move, so the copy keeps its depth.
-			t.position += new Vector3(delta2.x, delta2.y, 0f);
+			t.position += new Vector3(shift.x, shift.y, 0f);
 		}
 		// Read after the move, so showing returns the bar to the new spot.
 		mine.showPosition = t.localPosition;
@@ -219,7 +219,7 @@ internal class BlinkBarUI : SemiUI
 				px[i] = off;
 			const float mid = 7.5f;
 			float halfW = open * 5.5f;
-			float aH = 2.6f;
+			float pupilRadius = 2.6f;
 			for (int y = 0; y < 16; y++)
 			{
 				float u = (y + 0.5f) / 16f;
@@ -230,10 +230,10 @@ internal class BlinkBarUI : SemiUI
 				{
 					// The outline, plus the pupil when the eye is open.
 					bool line = x == top || x == bot || y == 0 || y == 15;
-					float dx = y - 7.5f;
+					float dx = y - mid;
 					float dy = x - mid;
 					// Pupil radius 2.6 around the centre, left out of the closed frame.
-					bool inside = open > 0f && dx * dx + dy * dy <= aH * aH;
+					bool inside = open > 0f && dx * dx + dy * dy <= pupilRadius * pupilRadius;
 					if (line || inside)
 						px[x * 16 + y] = Color.white;
 				}

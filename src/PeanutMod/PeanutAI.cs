@@ -795,9 +795,9 @@ namespace Peanut
             if (t < blinkUntil) dark = 1f;
             else if (t - blinkUntil < OpenSeconds)
                 dark = 1f - Mathf.SmoothStep(0, 1, (t - blinkUntil) / OpenSeconds);
-            float x2 = TimeToBlink;
-            if (x2 < CloseSeconds)
-                dark = Mathf.Max(dark, Mathf.SmoothStep(0, 1, 1f - x2 / CloseSeconds));
+            float toBlink = TimeToBlink;
+            if (toBlink < CloseSeconds)
+                dark = Mathf.Max(dark, Mathf.SmoothStep(0, 1, 1f - toBlink / CloseSeconds));
 
             if (dark > 0.001f)
             {
