@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// M7 and M8: the blink meter, the lids, and the HUD bar copied from TumbleWingsUI.
+// The blink meter, the lids, and the HUD bar copied from TumbleWingsUI.
 public class HudTests
 {
 	static readonly Vector3 PlayerAt = new Vector3(2, 0, 5);
@@ -29,7 +29,7 @@ public class HudTests
 	}
 
 	[Fact]
-	public void M7_MeterDrainsWhileLooking_BlinkWithLids_RecoversLookingAway()
+	public void MeterDrainsWhileLooking_BlinkWithLids_RecoversLookingAway()
 	{
 		var ai = Watched(out var player);
 		float start = Time.time;
@@ -82,7 +82,7 @@ public class HudTests
 	}
 
 	[Fact]
-	public void M8_HudBarCopiedFromTumbleWings_ShownAndHidden_EyesByFill_SimpleMeterWhenCopyFails()
+	public void HudBarCopiedFromTumbleWings_ShownAndHidden_EyesByFill_SimpleMeterWhenCopyFails()
 	{
 		typeof(BlinkBarUI).SetField("failed", false);
 		var ai = Watched(out var player);

@@ -4,11 +4,11 @@ using HarmonyLib;
 using Peanut;
 using Xunit;
 
-// M1 to M3: the plug-in starts, builds and registers the statue, and forces it into the enemy list.
+// The plug-in starts, builds and registers the statue, and forces it into the enemy list.
 public class LoadTests
 {
 	[Fact]
-	public void M1_HostCreatesPlugin_SettingsBoundPatchesAppliedAndLogged()
+	public void HostCreatesPlugin_SettingsBoundPatchesAppliedAndLogged()
 	{
 		World.Fresh();
 		Assert.All(new[] { Plugin.AlwaysSpawn, Plugin.Blinking, Plugin.ShowBlinkMeter, Plugin.Territory, Plugin.WaitsHisTurn },
@@ -20,7 +20,7 @@ public class LoadTests
 	}
 
 	[Fact]
-	public void M2_DirectorAwake_BuildsOnceAndRegistersWithoutDuplicates_FailureLoggedAwakeStillRuns()
+	public void DirectorAwake_BuildsOnceAndRegistersWithoutDuplicates_FailureLoggedAwakeStillRuns()
 	{
 		var first = World.Fresh().Director;
 		var setup = PeanutBuilder.Setup;
@@ -39,7 +39,7 @@ public class LoadTests
 	}
 
 	[Fact]
-	public void M3_AlwaysSpawn_TakesTheSlotAtTheIndexOrIsAppended()
+	public void AlwaysSpawn_TakesTheSlotAtTheIndexOrIsAppended()
 	{
 		var empty = World.Fresh(before: d => d.amountDifficulty1 = 0).Director;
 		Assert.Empty(empty.enemyList);

@@ -8,7 +8,7 @@ using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 
-// M14, the RPC checks in a room, and the rules the jobs rest on.
+// The RPC checks in a room, and the rules the statue rests on.
 public class RuleTests
 {
 	static PhotonMessageInfo From(Player sender) => new PhotonMessageInfo(sender);
@@ -29,7 +29,7 @@ public class RuleTests
 	static bool StrikeSent() => PhotonNetwork.Sent.Any(s => s.method == "Peanut_StrikeRPC");
 
 	[Fact]
-	public void M14_OnlyAPlayersOwnClientReportsOrConfirms_OnlyAHostStrikeKills()
+	public void OnlyAPlayersOwnClientReportsOrConfirms_OnlyAHostStrikeKills()
 	{
 		var (ai, remote) = HostInRoom();
 		int id = remote.photonView.ViewID;

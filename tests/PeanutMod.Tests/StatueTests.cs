@@ -5,13 +5,13 @@ using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
 
-// M4 to M6 and M9: how the spawned statue moves, strikes, is seen and sounds.
+// How the spawned statue moves, strikes, is seen and sounds.
 public class StatueTests
 {
 	static readonly Vector3 PlayerAt = new Vector3(2, 0, 5);
 
 	[Fact]
-	public void M4_StillWhileWatched_LungesAndMovesWhenNot_KeepsFloorAndNavMesh_ShakesOffGrabs()
+	public void StillWhileWatched_LungesAndMovesWhenNot_KeepsFloorAndNavMesh_ShakesOffGrabs()
 	{
 		var (_, ai, player) = World.Statue(new Vector3(16, 0, 5), PlayerAt);
 		var body = ai.Body();
@@ -56,7 +56,7 @@ public class StatueTests
 	}
 
 	[Fact]
-	public void M5_KillsWarnedPlayerInReachNotLooking_SparesOneWhoLooks()
+	public void KillsWarnedPlayerInReachNotLooking_SparesOneWhoLooks()
 	{
 		var (_, ai, player) = World.Statue(new Vector3(5, 0, 5), PlayerAt);
 		Level.Look(player, ai.Body().position, false);
@@ -74,7 +74,7 @@ public class StatueTests
 
 	// Statue at 12 m under the lamp, held by a stun so only the sighting changes.
 	[Fact]
-	public void M6_SeenOnScreenUnblockedNearOrLit_ReportedToHost()
+	public void SeenOnScreenUnblockedNearOrLit_ReportedToHost()
 	{
 		var (level, ai, player) = World.Statue(new Vector3(14, 0, 5), PlayerAt);
 		ai.GetComponent<Enemy>().stunnedTimer = 100;
@@ -98,7 +98,7 @@ public class StatueTests
 	}
 
 	[Fact]
-	public void M9_ArrivalSounds_DragFollowsMovement_RattleWhenNear()
+	public void ArrivalSounds_DragFollowsMovement_RattleWhenNear()
 	{
 		var (_, ai, player) = World.Statue(new Vector3(14, 0, 5), PlayerAt);
 		Engine.Run(0.5f);

@@ -3,13 +3,13 @@ using Peanut;
 using UnityEngine;
 using Xunit;
 
-// M10 to M13: territory, hiding, relocation and death.
+// Territory, hiding, relocation and death.
 public class TerritoryTests
 {
 	static string Mode(PeanutAI ai) => ai.Field<object>("mode").ToString();
 
 	[Fact]
-	public void M10_WaitsAtHome_HuntsInItsRooms_GoesToTheBorder_RetreatsOnceSeen()
+	public void WaitsAtHome_HuntsInItsRooms_GoesToTheBorder_RetreatsOnceSeen()
 	{
 		var home = new Vector3(3, 0, 5);
 		var (_, ai, player) = World.Statue(home, new Vector3(45, 0, 5), rooms: 6);
@@ -37,7 +37,7 @@ public class TerritoryTests
 	}
 
 	[Fact]
-	public void M11_HidesWhilePreyIsChasedByAnother_PopsUpInFrontAfter()
+	public void HidesWhilePreyIsChasedByAnother_PopsUpInFrontAfter()
 	{
 		var (level, ai, player) = World.Statue(new Vector3(14, 0, 5), new Vector3(8, 0, 5), rooms: 4);
 		Level.Look(player, new Vector3(0, 1.6f, 5));
@@ -57,7 +57,7 @@ public class TerritoryTests
 	}
 
 	[Fact]
-	public void M12_AloneForTwentySeconds_MovesNearerThePlayers()
+	public void AloneForTwentySeconds_MovesNearerThePlayers()
 	{
 		var level = World.Fresh(rooms: 8);
 		Plugin.Territory.Value = false;
@@ -70,7 +70,7 @@ public class TerritoryTests
 	}
 
 	[Fact]
-	public void M13_DeathAndTheDespawnStateTakeItOut()
+	public void DeathAndTheDespawnStateTakeItOut()
 	{
 		var (_, ai, _) = World.Statue(new Vector3(14, 0, 5), new Vector3(2, 0, 5));
 		var parent = ai.GetComponent<Enemy>().EnemyParent;
